@@ -1,0 +1,7 @@
+namespace IxleDor
+{
+    public class TimeZoneApiDto
+    {
+        public long timestamp { get; set; }
+    }
+}
