@@ -3,6 +3,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace EvoPdf
 {
@@ -38,8 +39,8 @@ namespace EvoPdf
             try
             {
                 File.Delete(pdfFile);
-                Tool.Run("chromium", string.Format("--headless --no-sandbox --disable-gpu --no-pdf-header-footer --print-to-pdf=\"{0}\" \"{1}\"", pdfFile, url.Replace("\"", "%22")));
-                if (!File.Exists(pdfFile)) throw new Exception("chromium made no PDF of " + url);
+                string error = Tool.Run("chromium", string.Format("--headless --no-sandbox --disable-gpu --no-pdf-header-footer --print-to-pdf=\"{0}\" \"{1}\"", pdfFile, url.Replace("\"", "%22")));
+                if (!File.Exists(pdfFile)) throw new Exception("chromium: " + error.Trim().Split('\n').Last());
                 return File.ReadAllBytes(pdfFile);
             }
             finally
@@ -51,8 +52,8 @@ namespace EvoPdf
 
     internal static class Tool
     {
-        // Runs a command line tool; a non-zero exit throws with what it wrote to standard error.
-        public static void Run(string fileName, string arguments)
+        // Runs a command line tool and returns what it wrote to standard error; a non-zero exit throws with it.
+        public static string Run(string fileName, string arguments)
         {
             ProcessStartInfo info = new ProcessStartInfo(fileName, arguments);
             info.UseShellExecute = false;
@@ -62,6 +63,7 @@ namespace EvoPdf
                 string error = process.StandardError.ReadToEnd();
                 process.WaitForExit();
                 if (process.ExitCode != 0) throw new Exception(fileName + ": " + error.Trim());
+                return error;
             }
         }
     }

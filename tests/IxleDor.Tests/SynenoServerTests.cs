@@ -168,6 +168,10 @@ namespace IxleDor.Tests
             Assert.Equal("Error", reply.Type);
             Assert.Equal("Only http and https URLs can be printed.", reply.Data);
             Assert.Equal("Error", server.Send("not json").Type);
+            Assert.Equal("Error", server.Print("http://127.0.0.1:3011/invoice.pdf", "Office").Type);
+            reply = server.Print("http://127.0.0.1:3011/invoice.html", "Office");
+            Assert.Equal("Error", reply.Type);
+            Assert.Contains("ERR_CONNECTION_REFUSED", reply.Data);
         }
     }
 }
