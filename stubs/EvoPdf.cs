@@ -40,7 +40,8 @@ namespace EvoPdf
             {
                 File.Delete(pdfFile);
                 string error = Tool.Run("chromium", string.Format("--headless --no-sandbox --disable-gpu --no-pdf-header-footer --print-to-pdf=\"{0}\" \"{1}\"", pdfFile, url.Replace("\"", "%22")));
-                if (!File.Exists(pdfFile)) throw new Exception("chromium: " + error.Trim().Split('\n').Last());
+                // chromium exits 0 when a page fails to load; its reason is the last line that is not about D-Bus.
+                if (!File.Exists(pdfFile)) throw new Exception("chromium: " + error.Trim().Split('\n').LastOrDefault(line => !line.Contains("dbus")));
                 return File.ReadAllBytes(pdfFile);
             }
             finally

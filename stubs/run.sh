@@ -7,8 +7,9 @@ wait_for() { for i in $(seq 50); do "$@" && return; sleep 0.2; done; echo "run.s
 
 if [ -z "$DISPLAY" ]; then
   export DISPLAY=:99
-  [ -e /tmp/.X11-unix/X99 ] || { Xvfb :99 -screen 0 1024x768x24 >/dev/null 2>&1 & }
-  wait_for test -e /tmp/.X11-unix/X99
+  x_up() { python3 -c 'import socket; socket.socket(socket.AF_UNIX).connect("/tmp/.X11-unix/X99")' 2>/dev/null; }
+  x_up || { Xvfb :99 -screen 0 1024x768x24 >/dev/null 2>&1 & }
+  wait_for x_up
 fi
 
 if ! (exec 3<>/dev/tcp/127.0.0.1/8081) 2>/dev/null; then
