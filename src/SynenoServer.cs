@@ -18,7 +18,8 @@ namespace IxleDor
 {
     public class SynenoServer : Form
     {
-        IWebSocketConnection socket;
+        [ThreadStatic]
+        static IWebSocketConnection socket;
         private System.ComponentModel.IContainer components = null;
 
         private TextBox txtadbepath;
@@ -26,11 +27,13 @@ namespace IxleDor
         string filePath = "c:/test/";
         string AdobePath = "";
         string evolicence = string.Empty;
+        string allowedOrigins = string.Empty;
         bool Activated = false;
         public SynenoServer()
         {
             AdobePath = ConfigurationManager.AppSettings["AdobePath"];
             evolicence = ConfigurationManager.AppSettings["evolicence"];
+            allowedOrigins = ConfigurationManager.AppSettings["AllowedOrigins"];
 
            
 
@@ -81,17 +84,29 @@ namespace IxleDor
 
                 server.Start(sckt =>
                 {
-                    socket = sckt;
-                    sckt.OnOpen = () => OnOpen();
+                    sckt.OnOpen = () =>
+                    {
+                        if (!IsAllowedOrigin(sckt.ConnectionInfo.Origin)) sckt.Close();
+                        else OnOpen();
+                    };
                     sckt.OnClose = () => OnClose();
-                    sckt.OnMessage = message => OnMessage(message);
+                    sckt.OnMessage = message =>
+                    {
+                        socket = sckt;
+                        OnMessage(message);
+                    };
                 });
 
                 txtadbepath.Text = AdobePath;
             }
             catch (Exception ex)
             {
+                MessageBox.Show(ex.Message.ToString(), "Error");
             }
+        }
+        private bool IsAllowedOrigin(string origin)
+        {
+            return string.IsNullOrEmpty(origin) || Array.IndexOf(allowedOrigins.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries), origin) >= 0;
         }
         private void OnMessage(string message)
         {
@@ -202,9 +217,11 @@ namespace IxleDor
         {
             try
             {
-                WebClient client = new WebClient();
-                printData.FilePath = filePath + GetTimeStamp(DateTime.Now) + ".pdf";
-                client.DownloadFile(printData.Url, printData.FilePath);
+                using (WebClient client = new WebClient())
+                {
+                    printData.FilePath = filePath + GetTimeStamp(DateTime.Now) + ".pdf";
+                    client.DownloadFile(printData.Url, printData.FilePath);
+                }
                 PrintFromEvo(printData);
             }catch(Exception ex)
             {

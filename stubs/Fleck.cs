@@ -11,7 +11,14 @@ namespace Fleck
         Action OnOpen { get; set; }
         Action OnClose { get; set; }
         Action<string> OnMessage { get; set; }
+        IWebSocketConnectionInfo ConnectionInfo { get; }
         void Send(string message);
+        void Close();
+    }
+
+    public interface IWebSocketConnectionInfo
+    {
+        string Origin { get; }
     }
 
     public class WebSocketServer
@@ -29,16 +36,23 @@ namespace Fleck
             server.Start();
         }
 
-        private class Connection : IWebSocketConnection
+        private class Connection : IWebSocketConnection, IWebSocketConnectionInfo
         {
             public WebSocket Socket;
+            public string Origin { get; set; }
             public Action OnOpen { get; set; } = () => { };
             public Action OnClose { get; set; } = () => { };
             public Action<string> OnMessage { get; set; } = message => { };
+            public IWebSocketConnectionInfo ConnectionInfo => this;
 
             public void Send(string message)
             {
                 Socket.Send(message);
+            }
+
+            public void Close()
+            {
+                Socket.Close();
             }
         }
 
@@ -49,6 +63,7 @@ namespace Fleck
             protected override void OnOpen()
             {
                 Connection.Socket = Context.WebSocket;
+                Connection.Origin = Context.Origin;
                 Connection.OnOpen();
             }
 

@@ -162,6 +162,19 @@ namespace IxleDor.Tests
         }
 
         [Fact]
+        public void PageFromAnotherOriginIsRefused()
+        {
+            using (ClientWebSocket foreign = new ClientWebSocket())
+            {
+                foreign.Options.SetRequestHeader("Origin", "http://foreign.example");
+                foreign.ConnectAsync(new Uri("ws://127.0.0.1:3000"), CancellationToken.None).Wait();
+                var receive = foreign.ReceiveAsync(new ArraySegment<byte>(new byte[4096]), CancellationToken.None);
+                Assert.True(receive.Wait(TimeSpan.FromSeconds(10)), "the connection was left open");
+                Assert.Equal(WebSocketMessageType.Close, receive.Result.MessageType);
+            }
+        }
+
+        [Fact]
         public void BadRequestsGetAnError()
         {
             RequestDto reply = server.Print("file:///etc/passwd", "Office");
