@@ -412,10 +412,8 @@ namespace IxleDor
                         info.FileName = printData.FilePath;
 
                         string ptrName = printData.Printer.Replace("\"", "\\\"");
-                        string ptrType = driverName;
-                        string ptrPort = portName;
                         info.FileName = AdobePath;
-                        info.Arguments = String.Format("/t {0} \"{1}\" \"{2}\" \"{3}\"", printData.FilePath, ptrName, ptrType, ptrPort);
+                        info.Arguments = String.Format("/t {0} \"{1}\" \"{2}\" \"{3}\"", printData.FilePath, ptrName, driverName, portName);
                         info.CreateNoWindow = true;
                         info.UseShellExecute = false;
                         info.WindowStyle = ProcessWindowStyle.Hidden;
