@@ -101,7 +101,7 @@ namespace IxleDor
             }
             catch (Exception ex)
             {
-                MessageBox.Show(ex.Message.ToString(), "Error");
+                MessageBox.Show(ex.Message, "Error");
             }
         }
         private bool IsAllowedOrigin(string origin)
@@ -127,7 +127,7 @@ namespace IxleDor
             }
             catch (Exception ex)
             {
-                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message.ToString() }).ToString());
+                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message }));
             }
         }
         private void SilentPrint(string data)
@@ -161,7 +161,7 @@ namespace IxleDor
             }
             catch(Exception ex)
             {
-                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message.ToString() }).ToString());
+                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message }));
             }
         }
 
@@ -176,7 +176,7 @@ namespace IxleDor
             }
             catch (Exception ex)
             {
-                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message.ToString() }).ToString());
+                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message }));
             }
         }
         private void ConvertToEvo(PrintDto printData)
@@ -225,7 +225,7 @@ namespace IxleDor
                 PrintFromEvo(printData);
             }catch(Exception ex)
             {
-                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message.ToString() }).ToString());
+                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message }));
             }
         }
 
@@ -259,16 +259,16 @@ namespace IxleDor
                 }
                 if (!isPrinter)
                 {
-                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = "Printer Not Found." }).ToString());
+                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = "Printer Not Found." }));
                 }
                 else
                 {
-                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Success", Data = "Printed the file." }).ToString());
+                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Success", Data = "Printed the file." }));
                 }
             }
             catch (Exception ex)
             {
-                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message.ToString() }).ToString());
+                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message }));
             }
         }
         private void PrintFile(PrintDto printData)
@@ -296,16 +296,16 @@ namespace IxleDor
                 }
                 if (!isPrinter)
                 {
-                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = "Printer Not Found." }).ToString());
+                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = "Printer Not Found." }));
                 }
                 else
                 {
-                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Success", Data = "Printed the file." }).ToString());
+                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Success", Data = "Printed the file." }));
                 }
             }
             catch (Exception ex)
             {
-                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message.ToString() }).ToString());
+                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message }));
             }
         }
 
@@ -335,16 +335,16 @@ namespace IxleDor
                 }
                 if (!isPrinter)
                 {
-                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = "Printer Not Found." }).ToString());
+                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = "Printer Not Found." }));
                 }
                 else
                 {
-                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Success", Data = "Printed the file." }).ToString());
+                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Success", Data = "Printed the file." }));
                 }
             }
             catch(Exception ex)
             {
-                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message.ToString() }).ToString());
+                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message }));
             }
         }
         private void OnClose()
@@ -389,19 +389,19 @@ namespace IxleDor
                                 {
                                     foreach (ManagementObject printer in searcher.Get())
                                     {
-                                        socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Info", Data = JsonConvert.SerializeObject(new { Printer_name = printer["name"].ToString(), driverName = (string)printer.GetPropertyValue("DriverName"), PortName = (string)printer.GetPropertyValue("PortName") }).ToString() }).ToString());
+                                        socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Info", Data = JsonConvert.SerializeObject(new { Printer_name = printer["name"].ToString(), driverName = (string)printer.GetPropertyValue("DriverName"), PortName = (string)printer.GetPropertyValue("PortName") }) }));
                                         if (printer["name"].ToString() == printData.Printer)
                                         {
                                             printer.InvokeMethod("SetDefaultPrinter", new object[] { printData.Printer });
                                             driverName = (string)printer.GetPropertyValue("DriverName");
                                             portName = (string)printer.GetPropertyValue("PortName");
-                                            socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Printer Found Info", Data = JsonConvert.SerializeObject(new { Printer_name = printer["name"].ToString(), driverName = (string)printer.GetPropertyValue("DriverName"), PortName = (string)printer.GetPropertyValue("PortName") }).ToString() }).ToString());
+                                            socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Printer Found Info", Data = JsonConvert.SerializeObject(new { Printer_name = printer["name"].ToString(), driverName = (string)printer.GetPropertyValue("DriverName"), PortName = (string)printer.GetPropertyValue("PortName") }) }));
                                         }
                                     }
                                 }
                                 catch (ManagementException e)
                                 {
-                                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = e.Message.ToString() }).ToString());
+                                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = e.Message }));
                                     Console.WriteLine(e.Message);
                                 }
                             }
@@ -436,16 +436,16 @@ namespace IxleDor
                 }
                 if (!isPrinter)
                 {
-                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = "Printer Not Found." }).ToString());
+                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = "Printer Not Found." }));
                 }
                 else
                 {
-                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Success", Data = "Printed the file." }).ToString());
+                    socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Success", Data = "Printed the file." }));
                 }
             }
             catch(Exception ex)
             {
-                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message.ToString() }).ToString());
+                socket.Send(JsonConvert.SerializeObject(new RequestDto() { Type = "Error", Data = ex.Message }));
             }
         }
         protected override void Dispose(bool disposing)
